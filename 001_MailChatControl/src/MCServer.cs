@@ -127,10 +127,10 @@ namespace MailChatControl
         private static string APP_LOG = CURRENT_SERVER + "/app/log";
 
         // 单点系统
-        private static string MAIL_HAS = "user/getUser";
-        private static string OA_USER_CHECK = "/oa/oaUserCheck";
-        private static string OA_HAS_BINDING = "/oa/hasBinding";
-        private static string OA_CHECK_PARAMETER = "/oa/checkParameter";
+        private static string MAIL_HAS = CURRENT_SERVER + "/user/getUser";
+        private static string OA_USER_CHECK = CURRENT_SERVER + "/oa/oaUserCheck";
+        private static string OA_HAS_BINDING = CURRENT_SERVER + "/oa/hasBinding";
+        private static string OA_CHECK_PARAMETER = CURRENT_SERVER + "/oa/checkParameter";
 
         private static MCServer mInstance;
         private static object mInstanceLockObject = new object();
@@ -457,6 +457,7 @@ namespace MailChatControl
         public MCServerResult UserAuthentication()
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter(true);
+            dicParameter.Add("agent", MCDataCenter.Instance.Agent);
             string strMethod = string.Format("{0}/{1}/{2}/{3}", dicParameter["mail"], dicParameter["device"], dicParameter["version"], dicParameter["agent"]); //mail/device/version/agent
             strMethod = Security.Instance.GetRSAMd5(strMethod);
             dicParameter.Add("method", strMethod);
@@ -536,7 +537,7 @@ namespace MailChatControl
         public MCServerResult<bool> UserGetMailStatus(string strMail)
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
-            dicParameter.Add("mail", strMail);
+            dicParameter["mail"] = strMail;
             string strMethod = string.Format("{0}/{1}/{2}", dicParameter["mail"], dicParameter["device"], dicParameter["version"]); //mail/device/version
             strMethod = Security.Instance.GetRSAMd5(strMethod);
             dicParameter.Add("method", strMethod);
@@ -555,7 +556,6 @@ namespace MailChatControl
         {
             Dictionary<string, string> dicParameter = GetLocaleParameter();
             dicParameter.Add("mail", strMail);
-            dicParameter.Add("version", MCDataCenter.Instance.CurrentVersion);
             dicParameter.Add(UserTX_verify.cstrUserTX_verify, UserTX_verify.TX_verify());
             JObject joResult = HttpRequest.Instance.PostJson(USER_OKR_LOGIN, dicParameter);
 
@@ -575,7 +575,6 @@ namespace MailChatControl
             Dictionary<string, string> dicParameter = GetLocaleParameter();
             dicParameter.Add("mail", strMail);
             dicParameter.Add("sdkVersion", MCDataCenter.Instance.SDKVersion);
-            dicParameter.Add("version", MCDataCenter.Instance.CurrentVersion);
             string strMethod = string.Format("{0}/{1}/{2}", dicParameter["mail"], dicParameter["device"], dicParameter["version"]); //mail/device/version
             strMethod = Security.Instance.GetRSAMd5(strMethod);
             dicParameter.Add("method", strMethod);
@@ -683,7 +682,7 @@ namespace MailChatControl
         public MCServerResult<bool> UserDeleteMail(string strMail)
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
-            dicParameter.Add("mail", strMail);
+            dicParameter["mail"] = strMail;
 
             JObject joResult = HttpRequest.Instance.PostJson(USER_DEL_MAIL, dicParameter);
             MCServerResult<bool> mcsrResult = new MCServerResult<bool>();
@@ -1049,6 +1048,11 @@ namespace MailChatControl
             return mcsrResult;
         }
 
+        private string GetMCContactType(MCContactType mcctType)
+        {
+            return ((int)mcctType).ToString();
+        }
+
         public MCServerResult<JObject> ChatUploadAvatar(string strFilePath, HttpRequestOut hroOut)
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
@@ -1141,7 +1145,7 @@ namespace MailChatControl
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
             dicParameter.Add("id", strGroupId);
-            dicParameter.Add("mail", transferTo);
+            dicParameter["mail"] = transferTo;
             JObject joResult = HttpRequest.Instance.PostJson(CHAT_TRANSFER_GROUP, dicParameter);
             MCServerResult<List<string>> mcsrResult = new MCServerResult<List<string>>();
             ParseResult(joResult, mcsrResult);
@@ -1153,7 +1157,7 @@ namespace MailChatControl
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
             dicParameter.Add("id", strGroupId);
             dicParameter.Add("isRemove", isRemove ? "1" : "0");
-            dicParameter.Add("mail", strMail);
+            dicParameter["mail"] = strMail;
             JObject joResult = HttpRequest.Instance.PostJson(CHAT_GROUP_ADMIN, dicParameter);
 
             MCServerResult mcsrResult = ParseResult(joResult);
@@ -1438,6 +1442,18 @@ namespace MailChatControl
             return ChatGroupModifyMember(CHAT_REMOVE_MEMBER, strGroupId, listMember);
         }
 
+        private MCServerResult ChatGroupModifyMember(string strUrl, string strGroupId, List<string> listMember)
+        {
+            Dictionary<string, string> dicParameter = GetUserInfoParameter();
+            dicParameter.Add("gid", strGroupId);
+            dicParameter.Add("peers", new JArray(listMember).ToString(Newtonsoft.Json.Formatting.None));
+
+            JObject joResult = HttpRequest.Instance.PostJson(strUrl, dicParameter);
+            MCServerResult mcsrResult = ParseResult(joResult);
+
+            return mcsrResult;
+        }
+
         public MCServerResult ChatGroupRename(string strGroupId, string strGroupName)
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
@@ -1533,7 +1549,7 @@ namespace MailChatControl
         public MCServerResult<MCMail> MailGetInfo(string strEmail)
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
-            dicParameter.Add("mail", strEmail);
+            dicParameter["mail"] = strEmail;
             JObject joResult = HttpRequest.Instance.PostJson(USER_GET_USER, dicParameter);
 
             MCServerResult<MCMail> mcsrResult = new MCServerResult<MCMail>();
@@ -1580,7 +1596,7 @@ namespace MailChatControl
         public MCServerResult<JObject> MailSetting(string strMail)
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
-            dicParameter.Add("mail", strMail);
+            dicParameter["mail"] = strMail;
 
             JObject joResult = HttpRequest.Instance.PostJson(MAIL_SETTING, dicParameter);
             MCServerResult<JObject> mcsrResult = ParseResult<JObject>(joResult);
@@ -1782,6 +1798,22 @@ namespace MailChatControl
 
                 mcsrResult.isSucceed = false;
                 mcsrResult.errorMessage = joResult["message"].ToString();
+            }
+        }
+
+        private void ParseResult<T>(JObject joResult, MCServerResult<T> mcsrResult)
+        {
+            ParseResult(joResult, (MCServerResult)mcsrResult);
+            if (!mcsrResult.isSucceed || !joResult.ContainsKey("result"))
+                return;
+
+            try
+            {
+                mcsrResult.result = joResult["result"].ToObject<T>();
+            }
+            catch (Exception ex)
+            {
+                LogFactory.WriteError(ex); // 调用方自行解析
             }
         }
     }
