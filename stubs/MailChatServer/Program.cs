@@ -120,10 +120,10 @@ namespace MailChatServer
             },
             ["/user/resendAuth"] = c => !Ticket(c) || !Digest(c, c["mail"], c["device"], c["version"]) ? Fail(BAD_DIGEST) : Reply(Get("mails", c["mail"])?["active"]?.Value<bool>() == false, "Unknown or activated mail"),
             ["/user/validUserName"] = c => Ticket(c) && Digest(c, c["mail"], c["mailNew"], c["device"], c["version"]) ? Ok(Get("mails", c["mailNew"]) != null) : Fail(BAD_DIGEST),
-            ["/user/verifyEIS"] = c => Reply(c["popPassword"] != null && (string)Get("mails", c["popAccount"])?["password"] == c["popPassword"], BAD_PASSWORD),
+            ["/user/verifyEIS"] = c => Reply(PopPasswordMatches(c), BAD_PASSWORD),
             ["/user/asyncVerifyEIS"] = c =>
             {
-                bool blnIsSucceed = c["popPassword"] != null && (string)Get("mails", c["popAccount"])?["password"] == c["popPassword"];
+                bool blnIsSucceed = PopPasswordMatches(c);
                 return Ok(Async(new JObject { ["isSucceed"] = blnIsSucceed, ["error"] = blnIsSucceed ? "" : BAD_PASSWORD, ["errorCode"] = blnIsSucceed ? "" : "401" }));
             },
             ["/user/asyncResult"] = AsyncResult,
@@ -454,6 +454,7 @@ namespace MailChatServer
         // 登录类接口的票据 (毫秒时间戳) 与 method 摘要: RSA(MD5("a/b/c"))
         private static bool Ticket(Call c) => long.TryParse(c["tx_verify"], out _);
         private static bool Digest(Call c, params string[] arrValues) => Decrypt(c["method"]) == Md5(string.Join("/", arrValues));
+        private static bool PopPasswordMatches(Call c) => c["popPassword"] != null && (string)Get("mails", c["popAccount"])?["password"] == c["popPassword"];
 
         private static string NewSession(string strMail)
         {
