@@ -95,7 +95,7 @@ namespace MailChatServer
                 // 调用者: uuid 所属会话的用户, 否则 mail 与 password 相符的用户
                 if (!string.IsNullOrEmpty(c["uuid"]))
                     c.Caller = (string)Db["sessions"][c["uuid"]];
-                else if (c["password"] != null && Get("users", c["mail"]) != null && (string)Get("mails", c["mail"])["password"] == c["password"])
+                else if (Get("users", c["mail"]) != null && PasswordMatches(c["mail"], c["password"]))
                     c.Caller = c["mail"];
                 return c.Caller == null ? Fail("Please sign in first") : funAnswer(c);
             }
@@ -120,10 +120,10 @@ namespace MailChatServer
             },
             ["/user/resendAuth"] = c => !Ticket(c) || !Digest(c, c["mail"], c["device"], c["version"]) ? Fail(BAD_DIGEST) : Reply(Get("mails", c["mail"])?["active"]?.Value<bool>() == false, "Unknown or activated mail"),
             ["/user/validUserName"] = c => Ticket(c) && Digest(c, c["mail"], c["mailNew"], c["device"], c["version"]) ? Ok(Get("mails", c["mailNew"]) != null) : Fail(BAD_DIGEST),
-            ["/user/verifyEIS"] = c => Reply(PopPasswordMatches(c), BAD_PASSWORD),
+            ["/user/verifyEIS"] = c => Reply(PasswordMatches(c["popAccount"], c["popPassword"]), BAD_PASSWORD),
             ["/user/asyncVerifyEIS"] = c =>
             {
-                bool blnIsSucceed = PopPasswordMatches(c);
+                bool blnIsSucceed = PasswordMatches(c["popAccount"], c["popPassword"]);
                 return Ok(Async(new JObject { ["isSucceed"] = blnIsSucceed, ["error"] = blnIsSucceed ? "" : BAD_PASSWORD, ["errorCode"] = blnIsSucceed ? "" : "401" }));
             },
             ["/user/asyncResult"] = AsyncResult,
@@ -454,7 +454,7 @@ namespace MailChatServer
         // 登录类接口的票据 (毫秒时间戳) 与 method 摘要: RSA(MD5("a/b/c"))
         private static bool Ticket(Call c) => long.TryParse(c["tx_verify"], out _);
         private static bool Digest(Call c, params string[] arrValues) => Decrypt(c["method"]) == Md5(string.Join("/", arrValues));
-        private static bool PopPasswordMatches(Call c) => c["popPassword"] != null && (string)Get("mails", c["popAccount"])?["password"] == c["popPassword"];
+        private static bool PasswordMatches(string strMail, string strPassword) => strPassword != null && (string)Get("mails", strMail)?["password"] == strPassword;
 
         private static string NewSession(string strMail)
         {
