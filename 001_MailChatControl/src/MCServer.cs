@@ -404,16 +404,16 @@ namespace MailChatControl
                 else
                 {
                     mcsrResult.isSucceed = false;
-                    mcsrResult.errorCode = joResult["code"].ToString();
-                    mcsrResult.errorMessage = joResult["message"].ToString();
+                    mcsrResult.errorCode = mcsrResult2.errorCode;
+                    mcsrResult.errorMessage = mcsrResult2.errorMessage;
                 }
             }
             else
             {
                 mcsrResult = new MCServerResult<JObject>();
                 mcsrResult.isSucceed = false;
-                mcsrResult.errorCode = joResult["code"].ToString();
-                mcsrResult.errorMessage = joResult["message"].ToString();
+                mcsrResult.errorCode = joResult?["code"]?.ToString();
+                mcsrResult.errorMessage = mcsResult.errorMessage;
             }
 
             return mcsrResult;
@@ -439,7 +439,7 @@ namespace MailChatControl
                 Dictionary<string, string> dicParameter = GetUserInfoParameter();
                 dicParameter.Add("requestId", strRequestId);
                 JObject joResult = HttpRequest.Instance.PostJson(ASYNC_RESULT, dicParameter);
-                if (joResult["isEnd"].Value<bool>())
+                if (joResult?["isEnd"] == null || joResult["isEnd"].Value<bool>())
                     return ParseResult<JObject>(joResult);
                 else
                 {
@@ -493,7 +493,7 @@ namespace MailChatControl
             {
                 MCDataCenter.Instance.CheckAndParseConfig(joResult);
             }
-            if (joResult.ContainsKey("data"))
+            if (joResult != null && joResult.ContainsKey("data"))
             {
                 MCDataCenter.Instance.MCUser.ParseConfig(joResult["data"] as JObject);
             }
@@ -561,7 +561,7 @@ namespace MailChatControl
 
             MCServerResult mcsrResult = ParseResult(joResult);
 
-            if (joResult.ContainsKey("userinfo"))
+            if (joResult != null && joResult.ContainsKey("userinfo"))
                 MCDataCenter.Instance.CheckAndParseConfig(joResult);
 
             return mcsrResult;
@@ -584,7 +584,7 @@ namespace MailChatControl
 
             MCServerResult mcsrResult = ParseResult(joResult);
 
-            if (joResult.ContainsKey("userinfo"))
+            if (joResult != null && joResult.ContainsKey("userinfo"))
                 MCDataCenter.Instance.CheckAndParseConfig(joResult);
 
             return mcsrResult;
@@ -601,6 +601,8 @@ namespace MailChatControl
                 if (strPassword.Length <= 20)
                 {
                     MCServerResult<string> psResult = Security.Instance.GetServerMD5FromCaiJi(strPassword);
+                    if (!psResult.isSucceed)
+                        return new MCServerResult<bool> { errorCode = psResult.errorCode, errorMessage = psResult.errorMessage };
                     return UserAddMail(strMail, psResult.result, blnIsMail);
                 }
                 else
@@ -763,8 +765,8 @@ namespace MailChatControl
             {
                 mcsrResult = new MCServerResult<JObject>();
                 mcsrResult.isSucceed = false;
-                mcsrResult.errorCode = joResult["code"].ToString();
-                mcsrResult.errorMessage = joResult["message"].ToString();
+                mcsrResult.errorCode = joResult?["code"]?.ToString();
+                mcsrResult.errorMessage = mcsResult.errorMessage;
             }
             return mcsrResult;
         }
@@ -784,8 +786,8 @@ namespace MailChatControl
             {
                 mcsrResult = new MCServerResult<JObject>();
                 mcsrResult.isSucceed = false;
-                mcsrResult.errorCode = joResult["code"].ToString();
-                mcsrResult.errorMessage = joResult["message"].ToString();
+                mcsrResult.errorCode = joResult?["code"]?.ToString();
+                mcsrResult.errorMessage = mcsResult.errorMessage;
             }
             return mcsrResult;
         }
@@ -1609,7 +1611,7 @@ namespace MailChatControl
 
             JObject joResult = HttpRequest.Instance.PostJson(OA_USER_CHECK, dicParameter);
 
-            return joResult.ContainsKey("isAuthed") && joResult["isAuthed"].Value<bool>();
+            return joResult != null && joResult.ContainsKey("isAuthed") && joResult["isAuthed"].Value<bool>();
         }
 
         public MCServerResult<JObject> OAHasBinding()
@@ -1645,7 +1647,7 @@ namespace MailChatControl
 
             JObject joResult = HttpRequest.Instance.PostJson(GET_USERS_STATE, dicParameter);
 
-            return !joResult.ContainsKey("isMail") || joResult["isMail"].Value<bool>();
+            return joResult == null || !joResult.ContainsKey("isMail") || joResult["isMail"].Value<bool>();
         }
 
         public MCServerResult WriteAppLog(string code, string user_id, string message)
@@ -1728,7 +1730,7 @@ namespace MailChatControl
             if (MCDataCenter.Instance.MCUser.strUUID != null)
                 dicParameter.Add("uuid", MCDataCenter.Instance.MCUser.strUUID);
             else
-                dicParameter.Add("password", MCDataCenter.Instance.MCUser.strPassword);
+                dicParameter.Add("password", Security.Instance.RsaEncryptWithPrePublicKey(Security.Instance.EncryptMD5(MCDataCenter.Instance.MCUser.strPassword)));
             return dicParameter;
         }
 

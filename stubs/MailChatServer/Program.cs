@@ -92,10 +92,10 @@ namespace MailChatServer
                     return funAnswer(c);
                 if (!dicUser.TryGetValue(strUrl ?? "", out funAnswer))
                     return Fail("Unknown call " + strUrl);
-                // 调用者: uuid 所属会话的用户, 否则 mail 与 password 相符的用户
+                // 调用者: uuid 所属会话的用户, 否则 mail 与 password (密码 MD5 的 RSA 密文) 相符的用户
                 if (!string.IsNullOrEmpty(c["uuid"]))
                     c.Caller = (string)Db["sessions"][c["uuid"]];
-                else if (Get("users", c["mail"]) != null && PasswordMatches(c["mail"], c["password"]))
+                else if (Get("users", c["mail"]) != null && Decrypt(c["password"]) == PasswordMd5(c["mail"]))
                     c.Caller = c["mail"];
                 return c.Caller == null ? Fail("Please sign in first") : funAnswer(c);
             }

@@ -42,6 +42,8 @@ namespace MailChatControl.Tests
             Assert.False(string.IsNullOrEmpty(mcsServer.UserValidateMail(ALICE, "alice-pass").result));
             Assert.True(mcsServer.UserResendAuth(CAROL).isSucceed);
             Assert.False(mcsServer.UserResendAuth(ALICE).isSucceed);
+            MCDataCenter.Instance.MCUser.strUUID = null;
+            Assert.True(mcsServer.UserEmail().isSucceed);
         }
 
         [Fact]

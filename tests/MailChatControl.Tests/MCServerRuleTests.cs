@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -24,11 +25,17 @@ namespace MailChatControl.Tests
             await App.StopAsync();
             try
             {
-                Assert.Equal("网络不可用\n请检查服务器网络连接", mcsServer.OACheckParameter().errorMessage);
+                string strNetwork = "网络不可用\n请检查服务器网络连接";
+                Assert.Equal(strNetwork, mcsServer.OACheckParameter().errorMessage);
+                foreach (Func<MCServerResult> funCall in new Func<MCServerResult>[] { () => mcsServer.AsyncUserVerifyOffice(BOB, "bob-pass"), () => mcsServer.ContactAsyncEIS(0, true), mcsServer.PersonalContactAsync, mcsServer.UserNewDevice, () => mcsServer.UserPCLogin(BOB), () => mcsServer.UserOKRLogin(ALICE) })
+                    Assert.Equal(strNetwork, funCall().errorMessage);
+                Assert.False(mcsServer.OAUserCheck());
+                Assert.True(mcsServer.EmailUserCheck("unknown.example"));
                 WebApplication wapNoCode = WebApplication.Create(new[] { "--urls", Url });
-                wapNoCode.MapPost("/api.php", () => "{}");
+                wapNoCode.MapPost("/api.php", (string _url) => _url == "/user/asyncVerifyEIS" ? "{\"code\":1,\"result\":\"r1\"}" : "{}");
                 wapNoCode.Start();
                 Assert.Equal("服务器返回的数据格式错误", mcsServer.OACheckParameter().errorMessage);
+                Assert.Equal("服务器返回的数据格式错误", mcsServer.AsyncUserVerifyOffice(BOB, "bob-pass").errorMessage);
                 await wapNoCode.StopAsync();
             }
             finally
