@@ -1730,7 +1730,7 @@ namespace MailChatControl
             if (MCDataCenter.Instance.MCUser.strUUID != null)
                 dicParameter.Add("uuid", MCDataCenter.Instance.MCUser.strUUID);
             else
-                dicParameter.Add("password", Security.Instance.RsaEncryptWithPrePublicKey(Security.Instance.EncryptMD5(MCDataCenter.Instance.MCUser.strPassword)));
+                dicParameter.Add("password", Security.Instance.GetRSAMd5(MCDataCenter.Instance.MCUser.strPassword));
             return dicParameter;
         }
 
