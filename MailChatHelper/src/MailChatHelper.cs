@@ -26,9 +26,7 @@ namespace MailChatHelper
 		//     可传输文件（下载文件）
 		CanDownloadFile = 11002,
 	}
-}
-namespace MailChatHelper
-{
+
 	public enum MCLANTcpConnectType
 	{
 		//
