@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Tools;
@@ -520,7 +518,7 @@ namespace MailChatControl
             {
                 try
                 {
-                    mcsrResult.result = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MCMail>>(joResult["emails"].ToString());
+                    mcsrResult.result = JsonConvert.DeserializeObject<List<MCMail>>(joResult["emails"].ToString());
                 }
                 catch (Exception ex)
                 {
@@ -758,8 +756,7 @@ namespace MailChatControl
             MCServerResult<JObject> mcsrResult = null;
             if (mcsResult.isSucceed)
             {
-                MCServerResult<JObject> mcsrResult2 = CheckAsyncResult(mcsResult.result, inInterval);
-                mcsrResult = mcsrResult2;
+                mcsrResult = CheckAsyncResult(mcsResult.result, inInterval);
             }
             else
             {
@@ -779,8 +776,7 @@ namespace MailChatControl
             MCServerResult<JObject> mcsrResult = null;
             if (mcsResult.isSucceed)
             {
-                MCServerResult<JObject> mcsrResult2 = CheckAsyncResult(mcsResult.result, 300);
-                mcsrResult = mcsrResult2;
+                mcsrResult = CheckAsyncResult(mcsResult.result, 300);
             }
             else
             {
@@ -872,7 +868,7 @@ namespace MailChatControl
             dicParameter.Add("isPrivate", (isPrivate ? 1 : 0).ToString());
             dicParameter.Add("mailPeer", strPeer);
             dicParameter.Add("messageId", strMessageId);
-            JObject joResult = HttpRequest.Instance.PostJson(MCServer.CHAT_USER_IM, dicParameter);
+            JObject joResult = HttpRequest.Instance.PostJson(CHAT_USER_IM, dicParameter);
             MCServerResult mcsrResult = ParseResult(joResult);
 
             return mcsrResult;
@@ -1170,10 +1166,10 @@ namespace MailChatControl
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
             dicParameter.Add("id", strGroupId);
 
-            string receivers = new JArray(admins).ToString();
+            string strAdmins = new JArray(admins).ToString();
 
-            if (!string.IsNullOrWhiteSpace(receivers))
-                dicParameter.Add("admins", receivers);
+            if (!string.IsNullOrWhiteSpace(strAdmins))
+                dicParameter.Add("admins", strAdmins);
 
             JObject joResult = HttpRequest.Instance.PostJson(CHAT_GROUP_UPDATE_ADMIN, dicParameter);
 
@@ -1325,7 +1321,7 @@ namespace MailChatControl
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
             dicParameter.Add("id", strId);
-            JObject joResult = HttpRequest.Instance.PostJson(MCServer.CHAT_GROUP, dicParameter);
+            JObject joResult = HttpRequest.Instance.PostJson(CHAT_GROUP, dicParameter);
 
             MCServerResult<MCGroup> mcsrResult = new MCServerResult<MCGroup>();
             ParseResult(joResult, mcsrResult);
@@ -1400,7 +1396,7 @@ namespace MailChatControl
                 JArray jaMembers = new JArray(listMember);
                 dicParameter.Add("groupId", strGroupId);
                 dicParameter.Add("groupName", strName);
-                dicParameter.Add("peers", jaMembers.ToString(Newtonsoft.Json.Formatting.None));
+                dicParameter.Add("peers", jaMembers.ToString(Formatting.None));
                 dicParameter.Add("isSetRename", (isRename) ? "1" : "0");
 
                 JObject joResult = HttpRequest.Instance.PostJson(CHAT_CREATE_GROUP, dicParameter);
@@ -1448,7 +1444,7 @@ namespace MailChatControl
         {
             Dictionary<string, string> dicParameter = GetUserInfoParameter();
             dicParameter.Add("gid", strGroupId);
-            dicParameter.Add("peers", new JArray(listMember).ToString(Newtonsoft.Json.Formatting.None));
+            dicParameter.Add("peers", new JArray(listMember).ToString(Formatting.None));
 
             JObject joResult = HttpRequest.Instance.PostJson(strUrl, dicParameter);
             MCServerResult mcsrResult = ParseResult(joResult);
